@@ -386,7 +386,7 @@ namespace KlangKollektor
 			XmlElement stamp = FindElementForBuild( build );
 			if( null == stamp ) return false;
 
-			FileInfo cacheFile = new FileInfo( File );
+			System.IO.FileInfo cacheFile = new System.IO.FileInfo( File );
 			if( !cacheFile.Exists  )
 				return false;
 
@@ -416,7 +416,7 @@ namespace KlangKollektor
 
 		public void Delete()
 		{
-			FileInfo info = new FileInfo( File );
+			System.IO.FileInfo info = new System.IO.FileInfo( File );
 			try {
 				info.Delete();
 			} catch( System.Exception ex ) {
@@ -445,7 +445,7 @@ namespace KlangKollektor
 			string format, uint samplingRate, uint bitsPerSample, char channel )
 		{
 			// ensure directory exists
-			FileInfo destInfo = new FileInfo( destinationFile );
+			System.IO.FileInfo destInfo = new System.IO.FileInfo( destinationFile );
 			if( !destInfo.Directory.Exists )
 			{
 				destInfo.Directory.Create();
