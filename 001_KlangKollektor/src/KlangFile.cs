@@ -10,7 +10,7 @@ namespace KlangKollektor
     public partial class KlangFile
     {
         /// <summary>
-        /// Always empty or ending in a backslash, because the setter appends one to any non-empty
+        /// Always empty or ending in a directory separator, because the setter appends one to any non-empty
         /// value.
         /// </summary>
         private string    m_sReleasePath = "";
@@ -26,11 +26,11 @@ namespace KlangKollektor
             }
             set
             {
-                // Appends a trailing backslash so callers can concatenate a file name directly;
+                // Appends a trailing separator so callers can concatenate a file name directly;
                 // "C:\snd" becomes "C:\snd\". An empty string stays empty.
                 if ( value.Length > 0 &&
-                     value[value.Length - 1] != '\\' )
-                    value += "\\";
+                     value[value.Length - 1] != Path.DirectorySeparatorChar )
+                    value += Path.DirectorySeparatorChar;
                 
                 m_sReleasePath = value;
             }
@@ -46,8 +46,8 @@ namespace KlangKollektor
                 // Same rule as ReleasePath: a non-empty value always ends in a backslash, so
                 // "C:\db" is stored as "C:\db\".
                 if ( value.Length > 0 &&
-                     value[value.Length - 1] != '\\' )
-                    value += "\\";
+                     value[value.Length - 1] != Path.DirectorySeparatorChar )
+                    value += Path.DirectorySeparatorChar;
                 
                 m_sBasePath = value;
             }
@@ -97,7 +97,7 @@ namespace KlangKollektor
                 Document.Load(filename);
 
                 // pfad merken
-                int pos = filename.LastIndexOf('\\');
+                int pos = filename.LastIndexOf(Path.DirectorySeparatorChar);
                 if(pos != -1)
                     BasePath = filename.Substring(0, pos+1);
 
@@ -178,18 +178,18 @@ namespace KlangKollektor
         }
         /// <summary>
         /// Derives the group from the "grp_" folders in the file's path. "x\grp_Fx\y\grp_Hit\a.wav"
-        /// gives "Fx.Hit". Returns "" when no folder matches or the path has no backslash, and null
+        /// gives "Fx.Hit". Returns "" when no folder matches or the path has no separator, and null
         /// when a group folder contains a period.
         /// </summary>
         public static string GetGroupName(string file)
         {
             string ret="";
 
-            if(-1==file.LastIndexOf("\\"))
+            if(-1==file.LastIndexOf(Path.DirectorySeparatorChar))
                 return "";
 
-            file = file.Substring(0, file.LastIndexOf("\\"));
-            string[] tokens = file.Split('\\');
+            file = file.Substring(0, file.LastIndexOf(Path.DirectorySeparatorChar));
+            string[] tokens = file.Split(Path.DirectorySeparatorChar);
 
             string groupname = "";
             foreach(string grp in tokens)
@@ -260,7 +260,7 @@ namespace KlangKollektor
 
             // The element name is the type itself, Sound2D, Sound3D or Stream, not a generic tag.
             XmlElement sound = (XmlElement)Document.CreateElement("", type, "");
-            int last = file.LastIndexOf("\\");
+            int last = file.LastIndexOf(Path.DirectorySeparatorChar);
             string file_name;
             if(-1!=last)
             {

@@ -210,11 +210,11 @@ namespace KlangKollektor
                         if((fsi.Attributes & FileAttributes.Directory)!=0)
                         {
                             string fqd = fsi.FullName;
-                            // The trailing backslash lets directory paths be joined with file
-                            // names without adding a separator.
-                            if(!fqd.EndsWith(@"\"))
+                            // The trailing separator lets directory paths be joined with file
+                            // names without adding one.
+                            if(!fqd.EndsWith(Path.DirectorySeparatorChar.ToString()))
                             {
-                                fqd = fqd + @"\";
+                                fqd = fqd + Path.DirectorySeparatorChar;
                             }
                             
                             Directories.Enqueue( fqd );

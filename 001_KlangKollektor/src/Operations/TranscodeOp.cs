@@ -22,7 +22,7 @@ namespace KlangKollektor.Operations
 				m_KlangFile = value;
 				// The output base path is rebuilt from this file's base path on every assignment,
 				// so changing Build afterwards leaves BasePath pointing at the old build folder.
-				m_OutFile.BasePath = Klangfile.BasePath+m_sBuild+"\\";
+				m_OutFile.BasePath = Klangfile.BasePath+m_sBuild+System.IO.Path.DirectorySeparatorChar;
 			}
 		}
 

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 
 namespace KlangKollektor.Tools
 {
@@ -18,10 +19,10 @@ namespace KlangKollektor.Tools
 			string sFile = File.ToLower();
 			string sBase = "";
 			if(null!=BasePath)
-				sBase = BasePath.TrimEnd('\\').ToLower();
-			string[] tokens = sFile.Split('\\');
-			string[] fsplit = File.Split('\\');
-			string[] bsplit = sBase.Split('\\');
+				sBase = BasePath.TrimEnd(Path.DirectorySeparatorChar).ToLower();
+			string[] tokens = sFile.Split(Path.DirectorySeparatorChar);
+			string[] fsplit = File.Split(Path.DirectorySeparatorChar);
+			string[] bsplit = sBase.Split(Path.DirectorySeparatorChar);
 			string resStr = "";
 
 
@@ -38,11 +39,11 @@ namespace KlangKollektor.Tools
 			int toDo = (bsplit.Length-count);
 
 			for(int i = 0; i < toDo; i++)
-				resStr+="..\\";
+				resStr+=".."+Path.DirectorySeparatorChar;
 
 			// The tail is taken from the original-case split so the result keeps the file's own
 			// casing.
-			resStr+=string.Join("\\", fsplit, count, fsplit.Length-count);
+			resStr+=string.Join(Path.DirectorySeparatorChar.ToString(), fsplit, count, fsplit.Length-count);
 
 			return resStr;
 		}
