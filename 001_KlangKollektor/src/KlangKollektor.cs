@@ -43,6 +43,9 @@ namespace KlangKollektor
 	-t		tidy the output, removing all KlangKollektor comments
 	-l		log output to KangKollektor.log with maximum verbosity.
 	-e		When checking, only test if the files exist
+	-b <build>	transcode the sounds for <build> into the folder
+			  <build> beside the database and write the build's
+			  database to the -o file
 	[files]		any number of files that will be put into
 			  the database
 	[directories]	any number of directories that will be
@@ -166,6 +169,8 @@ namespace KlangKollektor
                         AutoADPCM =true;
                     else if( "-e" == args[i] )
                         FileInfo.OnlyCheckExistence = true;
+                    else if( "-b" == args[i] )
+                        Build = args[++i];
                     else
                     {
 

@@ -120,7 +120,7 @@ namespace KlangKollektor.Operations
 							// output sounds.
 							if(a.Name.StartsWith("Resrc"))
 							{
-								Queue cq = this.PerformCheck(a.Value);
+								Queue cq = this.PerformCheck(KlangKollektor.RemovePrefix(a.Value));
 								XmlElement outEl = this.AddSounds(cq, e);
 								if(null!=outEl)
 								{
