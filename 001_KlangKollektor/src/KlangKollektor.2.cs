@@ -390,13 +390,14 @@ namespace KlangKollektor
 			if( !cacheFile.Exists  )
 				return false;
 
-			// Only a cache written later than now goes on to the CRC check; any other write time
-			// is accepted as valid.
-			if( cacheFile.LastWriteTime > DateTime.Now )
+			// Only a sound written later than its cache goes on to the CRC check; an older one is
+			// accepted as valid.
+			string soundFile = File.Substring( 0, File.Length - ".cache".Length );
+			if( new System.IO.FileInfo( soundFile ).LastWriteTime > cacheFile.LastWriteTime )
 			{
 				// first try build-independend crc
 				ConsoleOut.Info( "timestamp mismatch" );
-				uint binIndepStamp = Crc.FromFile( File );
+				uint binIndepStamp = Crc.FromFile( soundFile );
 				try {
 					if( binIndepStamp != uint.Parse( stamp.GetAttribute("crc"), NumberStyles.HexNumber ))
 					{

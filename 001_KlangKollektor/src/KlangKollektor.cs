@@ -204,9 +204,8 @@ namespace KlangKollektor
                         if(null == fsi)
                         {
                             ConsoleOut.Error(args[i]+" not found.\n");
-                            // An unknown path stops the run with exit code 0, the same code as a
-                            // successful run.
-                            Environment.Exit(0);
+                            // An unknown path stops the run with exit code 1.
+                            Environment.Exit(1);
                         }
 
                         // Adding sounds changes the database, so fix mode is on for every path
