@@ -70,7 +70,6 @@ namespace KlangKollektor.Operations
 							node.OwnerDocument.CreateComment("KK " + reason + ": " + node.OuterXml), node);
 				}
 			}
-			m_ScheduledChanges.Clear();
 		}
 
 		protected void Remove(XmlNode node)
