@@ -10,7 +10,7 @@ namespace KlangKollektor
     public partial class KlangFile
     {
         /// <summary>
-        /// Always empty or ending in a directory separator, because the setter appends one to any non-empty
+        /// Always empty or ending in a separator, because the setter appends one to any non-empty
         /// value.
         /// </summary>
         private string    m_sReleasePath = "";
@@ -43,7 +43,7 @@ namespace KlangKollektor
             }
             set
             {
-                // Same rule as ReleasePath: a non-empty value always ends in a backslash, so
+                // Same rule as ReleasePath: a non-empty value always ends in a separator, so
                 // "C:\db" is stored as "C:\db\".
                 if ( value.Length > 0 &&
                      value[value.Length - 1] != Path.DirectorySeparatorChar )
