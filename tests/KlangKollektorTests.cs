@@ -226,7 +226,8 @@ namespace Tests
 		public void TranscodeForABuild()
 		{
 			Wav("grp_Fx/Boom(2D).wav");
-			Write("grp_Fx/Boom(2D).wav.asset", "<Asset><Convert build=\"xbox\" format=\"pcm\" rate=\"11025\" suffix=\".xbox.wav\"/></Asset>");
+			Write("grp_Fx/Boom(2D).wav.asset", "<Asset><Convert build=\"xbox\" format=\"pcm\" rate=\"11025\" suffix=\".xbox.wav\" resrc=\"1\"/>" +
+				"<Convert build=\"xbox\" format=\"pcm\" bps=\"8\" suffix=\".8.wav\" resrc=\"2\"/></Asset>");
 			Wav("grp_Fx/Plain(2D).wav");
 			Write("db.xml", "<ASE_Database><Group Name=\"Fx\">" +
 				"<Sound2D Name=\"Boom\" Resrc=\"%MOD%grp_Fx/Boom(2D).wav\" Volume=\"3\"/>" +
@@ -237,7 +238,7 @@ namespace Tests
 			Run("-c", "db.xml", "-b", "xbox", "-o", "out.xml");
 			XmlDocument doc = Load("out.xml");
 			XmlElement boom = (XmlElement)doc.SelectSingleNode("//Sound2D[@Name='Boom']");
-			Assert.Equal("%MOD%grp_Fx" + Sep + "Boom(2D).xbox.wav", boom.GetAttribute("Resrc"));
+			Assert.Equal("%MOD%grp_Fx" + Sep + "Boom(2D).xbox.wav", boom.GetAttribute("Resrc1"));
 			Assert.Equal("3", boom.GetAttribute("Volume"));
 			Assert.NotNull(doc.SelectSingleNode("//Sound2D[@Name='Plain']"));
 			Assert.Null(doc.SelectSingleNode("//Sound2D[@Name='Gone']"));
@@ -245,9 +246,11 @@ namespace Tests
 			Assert.True(File.Exists(Path.Combine(dir, "xbox/grp_Fx/Plain(2D).wav")));
 			string converted = Path.Combine(dir, "xbox/grp_Fx/Boom(2D).xbox.wav");
 			Assert.Equal(11025, BitConverter.ToInt32(File.ReadAllBytes(converted), 24));
+			string eightBit = Path.Combine(dir, "xbox/grp_Fx/Boom(2D).8.wav");
+			Assert.Equal(8, BitConverter.ToInt16(File.ReadAllBytes(eightBit), 34));
 			Assert.NotNull(Load("grp_Fx/Boom(2D).wav.cache").SelectSingleNode("/AssetCache/Stamp[@build='xbox']"));
 
-			// An unchanged sound is not converted again; an edited one is.
+			// An unchanged sound is not converted again; an edited one is, by every conversion.
 			DateTime written = File.GetLastWriteTimeUtc(converted);
 			System.Threading.Thread.Sleep(1100);
 			Run("-c", "db.xml", "-b", "xbox", "-o", "out.xml");
@@ -255,6 +258,7 @@ namespace Tests
 			Wav("grp_Fx/Boom(2D).wav", 22050, 1000, 2000);
 			Run("-c", "db.xml", "-b", "xbox", "-o", "out.xml");
 			Assert.Equal(44 + 2 * 11025, new FileInfo(converted).Length);
+			Assert.Equal(44 + 22050, new FileInfo(eightBit).Length);
 		}
 
 		[Fact]

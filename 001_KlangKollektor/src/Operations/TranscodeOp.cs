@@ -223,13 +223,16 @@ namespace KlangKollektor.Operations
 				// ------------------------- otherwise do all required conversions
 				else
 				{
+					// Whether the sound changed is decided once, before the first conversion
+					// stamps the build with the new CRC.
+					bool changed = sad.FileHasChanged((SoundAssetFile.Conversion)convs.Peek());
 					foreach(SoundAssetFile.Conversion conv in convs)
 					{
 						string dest = destPath + conv.suffix;
 						System.IO.FileInfo outFile = new System.IO.FileInfo(dest);
 						// A conversion is redone only when the source changed or its output is
 						// missing, and the recorded state is written after each one.
-						if(sad.FileHasChanged(conv) || !outFile.Exists)
+						if(changed || !outFile.Exists)
 						{
 							SoundConverter.Convert(
 								filename, dest, conv.format, conv.rate, conv.bps, conv.channel);
