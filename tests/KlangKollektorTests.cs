@@ -106,6 +106,7 @@ namespace Tests
 				string output = Run(args);
 				Assert.Contains("-c <file>\tcheck the XML-file for errors", output);
 				Assert.Contains("-b <build>", output);
+				Assert.Contains("log output to KlangKollektor.log", output);
 				Assert.Equal(0, exitCode);
 			}
 		}
@@ -205,21 +206,24 @@ namespace Tests
 		[Fact]
 		public void LoadedDatabaseKeepsItsGroupsAndReleasePath()
 		{
-			Wav("Old.wav");
+			Wav("db/Old.wav");
 			Wav("new/grp_Fx/Hit(2D).wav");
-			Write("db.xml", "<ASE_Database><Group Name=\"Fx\"><Sound2D Name=\"Old\" Resrc=\"%MOD%Old.wav\"/></Group></ASE_Database>");
+			Write("db/db.xml", "<ASE_Database><Group Name=\"Fx\"><Sound2D Name=\"Old\" Resrc=\"%MOD%Old.wav\"/></Group></ASE_Database>");
 
-			Run("-c", "db.xml", "-o", "db.xml", "new");
-			XmlDocument doc = Load("db.xml");
+			Run("-c", "db/db.xml", "-o", "db/db.xml", "new");
+			XmlDocument doc = Load("db/db.xml");
 			Assert.Single(doc.SelectNodes("//Group"));
 			Assert.Equal(2, doc.SelectNodes("/ASE_Database/Group[@Name='Fx']/Sound2D").Count);
 
 			Wav("release/Far.wav");
+			Wav("release/grp_Fx/Near(2D).wav");
 			Write("rel.xml", "<ASE_Database><Config ReleasePath=\"" + Path.Combine(dir, "release") + "\"/>" +
 				"<Sound2D Name=\"Far\" Resrc=\"%MOD%Far.wav\"/><Sound2D Name=\"Old\" Resrc=\"%MOD%Old.wav\"/></ASE_Database>");
-			string output = Run("-c", "rel.xml");
+			string output = Run("-c", "rel.xml", "-o", "rel.xml", "release/grp_Fx/Near(2D).wav");
 			Assert.DoesNotContain("Far: file not found", output);
 			Assert.Contains("Old: file not found '" + Path.Combine(dir, "release") + Sep + "Old.wav'", output);
+			XmlElement near = (XmlElement)Load("rel.xml").SelectSingleNode("/ASE_Database/Group[@Name='Fx']/Sound2D[@Name='Near(2D)']");
+			Assert.Equal("%MOD%grp_Fx" + Sep + "Near(2D).wav", near.GetAttribute("Resrc"));
 		}
 
 		[Fact]

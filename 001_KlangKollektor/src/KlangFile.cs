@@ -278,9 +278,9 @@ namespace KlangKollektor
                 file_name = file_name.Substring(0, last);
             }
             sound.SetAttribute("Name", "", file_name);
-            // Resrc is stored relative to BasePath and gets the mod prefix unless the result is
-            // still a drive or UNC path.
-            sound.SetAttribute("Resrc", "", KlangKollektor.AppendPrefix(Tools.Tools.getRelPath(BasePath, file)));
+            // Resrc is stored relative to ReleasePath when set, else to BasePath, and gets the mod
+            // prefix unless the result is still a rooted, drive or UNC path.
+            sound.SetAttribute("Resrc", "", KlangKollektor.AppendPrefix(Tools.Tools.getRelPath("" != ReleasePath ? ReleasePath : BasePath, file)));
             group.AppendChild( sound );
 
             return sound;
@@ -315,7 +315,7 @@ namespace KlangKollektor
                     sound = AddSound(f);
     
                 // If AddSound rejected the first file, sound is null here and this line throws.
-                sound.SetAttribute("Resrc"+mul, "", KlangKollektor.AppendPrefix(Tools.Tools.getRelPath(BasePath, f)));
+                sound.SetAttribute("Resrc"+mul, "", KlangKollektor.AppendPrefix(Tools.Tools.getRelPath("" != ReleasePath ? ReleasePath : BasePath, f)));
             }
 
             return sound;

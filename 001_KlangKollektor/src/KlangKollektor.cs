@@ -41,7 +41,7 @@ namespace KlangKollektor
 	-d		remove duplicates instead of commenting them out
 	-v n	set verbosity level. n=0..3
 	-t		tidy the output, removing all KlangKollektor comments
-	-l		log output to KangKollektor.log with maximum verbosity.
+	-l		log output to KlangKollektor.log with maximum verbosity.
 	-e		When checking, only test if the files exist
 	-b <build>	transcode the sounds for <build> into the folder
 			  <build> beside the database and write the build's
@@ -363,14 +363,14 @@ namespace KlangKollektor
         }
 
         /// <summary>
-        /// Relative paths get the mod prefix. Paths containing ":" (a drive) or "\\" (a network
-        /// share) are left unchanged. Example: "fx\a.wav" gives "%MOD%fx\a.wav".
+        /// Relative paths get the mod prefix. Rooted paths and paths containing ":" (a drive) or
+        /// "\\" (a network share) are left unchanged. Example: "fx\a.wav" gives "%MOD%fx\a.wav".
         /// </summary>
         public static string AppendPrefix(string path )
         {
             bool special_path = false;
 
-            if(-1 != path.IndexOf( ":" ))
+            if(-1 != path.IndexOf( ":" ) || Path.IsPathRooted( path ))
             {
                 // zb c:\
                 special_path = true;
