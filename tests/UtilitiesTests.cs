@@ -66,11 +66,13 @@ namespace Tests
 		}
 
 		[Fact]
-		public void ConvertFailsOnUnreadableXml()
+		public void ConvertFailsOnUnreadableXmlOrUnwritableRes()
 		{
 			File.WriteAllText(Path.Combine(dir, "broken.xml"), "<Workbook><Worksheet>");
 			Assert.False(new Xml2ResConverter.Converter().Convert("", Path.Combine(dir, "broken.xml"), Path.Combine(dir, "out.res")));
 			Assert.False(File.Exists(Path.Combine(dir, "out.res")));
+			File.WriteAllText(Path.Combine(dir, "empty.xml"), "<Workbook/>");
+			Assert.False(new Xml2ResConverter.Converter().Convert("", Path.Combine(dir, "empty.xml"), ""));
 		}
 
 		[Fact]

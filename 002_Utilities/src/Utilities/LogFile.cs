@@ -111,7 +111,8 @@ namespace Utilities
 		public void Write(string s)
 		{
 			WriteToText(s);
-			WriteToHtml(s);
+			// The text is plain, so markup characters are escaped for the HTML log.
+			WriteToHtml(System.Net.WebUtility.HtmlEncode(s));
 		}
 		public void NewLine()
 		{

@@ -82,7 +82,16 @@ namespace Utilities
 		/// </summary>
 		public bool WriteToFile(string sFilename, UInt32 nFileId, UInt32 nVersion)
 		{
-			FileStream fs = new FileStream(sFilename, FileMode.Create);
+			// A file that can't be created returns false.
+			FileStream fs;
+			try
+			{
+				fs = new FileStream(sFilename, FileMode.Create);
+			}
+			catch
+			{
+				return false;
+			}
 			BinaryWriter bw = new BinaryWriter(fs, Encoding.Unicode);
 			
 			if (nFileId > 0 && nVersion > 0)
@@ -147,7 +156,8 @@ namespace Utilities
 		}
 		private bool _ReadFromFile(string sFilename, bool bWithHeader)
 		{
-			FileStream fs = new FileStream(sFilename, FileMode.Open);
+			// The file is read whole and closed at once, so a failed read leaves it unlocked.
+			MemoryStream fs = new MemoryStream(File.ReadAllBytes(sFilename));
 			BinaryReader br = new BinaryReader(fs, Encoding.Unicode);
 
 			if (bWithHeader)

@@ -17,8 +17,9 @@ namespace Xml2ResConverter
 		}
 		
 		/// <summary>
-		/// Returns false only if an input cannot be read. Output is written even after hash
-		/// conflicts. The log name is relative, so the logs go to the current directory.
+		/// Returns false only if an input cannot be read or the output cannot be created. Output
+		/// is written even after hash conflicts. The log name is relative, so the logs go to the
+		/// current directory.
 		/// </summary>
 		public bool Convert(string sResIn, string sXML, string sResOut)
 		{

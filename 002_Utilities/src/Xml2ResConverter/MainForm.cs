@@ -294,8 +294,8 @@ namespace Xml2ResConverter
 			}
 			else
 			{
-				// Convert returns false when the XML file or the given global.res cannot be read.
-				// Both reads happen before the log is opened, so this run leaves no report.
+				// Convert returns false when the XML file or the given global.res cannot be read,
+				// or the .res file cannot be created.
 				MessageBox.Show("Conversion failed!", Text);
 			}
 		}
