@@ -128,6 +128,7 @@ namespace Tests
 			Wav("snd/grp_Amb/NoType.wav");
 			Wav("snd/grp_Bad.Name/Bang(3D).wav");
 			Write("snd/more.include", "<ASE_Database><LocatorClasses Name=\"Doors\"/></ASE_Database>");
+			Write("snd/named.include", "<ASE_Database Name=\"Named\"><LocatorClasses Name=\"Gates\"/></ASE_Database>");
 			Wav("loose/Shot(3D).wav");
 
 			string output = Run("-o", "new.xml", "snd", "loose/Shot(3D).wav");
@@ -140,6 +141,7 @@ namespace Tests
 			Assert.Equal("%MOD%loose" + Sep + "Shot(3D).wav", shot.GetAttribute("Resrc"));
 			Assert.Equal(3, doc.SelectNodes("//*[@Resrc]").Count);
 			Assert.NotNull(doc.SelectSingleNode("/ASE_Database/LocatorClasses[@Name='Doors']"));
+			Assert.NotNull(doc.SelectSingleNode("/ASE_Database/LocatorClasses[@Name='Gates']"));
 			Assert.Contains("NoType.wav is missing a type ID", output);
 			Assert.Contains("illegal group name", output);
 		}
@@ -150,8 +152,10 @@ namespace Tests
 			Wav("Boom.wav");
 			Mp3("Wind.mp3");
 			Write("Fake.wav", "not a sound");
+			Wav("Curly{1}.wav");
 			Write("db.xml", "<ASE_Database><Group Name=\"Fx\">" +
 				"<Sound2D Name=\"Boom\" Resrc=\"%MOD%Boom.wav\"/>" +
+				"<Sound2D Name=\"Curly\" Resrc=\"%MOD%Curly{1}.wav\"/>" +
 				"<Stream Name=\"Wind\" Resrc=\"%MOD%Wind.mp3\"/>" +
 				"<Sound3D Name=\"Fake\" Resrc=\"%MOD%Fake.wav\"/>" +
 				"<Sound2D Name=\"Gone\" Resrc=\"%MOD%Gone.wav\"/>" +
@@ -164,13 +168,15 @@ namespace Tests
 			Assert.Contains("duplicate entry 'Fx.Boom'", output);
 			Assert.Contains("Boom.wav: wave/pcm 22050 Hz 16 bit 1 ch 500 ms", output);
 			Assert.Contains("Wind.mp3: MP3 ", output);
+			Assert.Contains("AIL_decompress_ASI returned an error: no ASI decoder for this file type", output);
+			Assert.Contains("Resrc=\"%MOD%Curly{1}.wav\"", output);
 
 			Run("-c", "db.xml", "-o", "fixed.xml");
 			string fixedXml = File.ReadAllText(Path.Combine(dir, "fixed.xml"));
 			Assert.Contains("<!--KK invalid sound file: <Sound3D Name=\"Fake\"", fixedXml);
 			Assert.Contains("<!--KK file not found: <Sound2D Name=\"Gone\"", fixedXml);
 			Assert.Contains("<!--KK duplicate: <Sound2D Name=\"Boom\"", fixedXml);
-			Assert.Equal(2, Load("fixed.xml").SelectNodes("//*[@Resrc]").Count);
+			Assert.Equal(3, Load("fixed.xml").SelectNodes("//*[@Resrc]").Count);
 
 			Run("-c", "db.xml", "-d", "-o", "dedup.xml");
 			string dedup = File.ReadAllText(Path.Combine(dir, "dedup.xml"));
@@ -233,13 +239,15 @@ namespace Tests
 			Write("grp_Fx/Boom(2D).wav.asset", "<Asset><Convert build=\"xbox\" format=\"pcm\" rate=\"11025\" suffix=\".xbox.wav\" resrc=\"1\"/>" +
 				"<Convert build=\"xbox\" format=\"pcm\" bps=\"8\" suffix=\".8.wav\" resrc=\"2\"/></Asset>");
 			Wav("grp_Fx/Plain(2D).wav");
+			Wav("grp_Fx/Untagged.wav");
 			Write("db.xml", "<ASE_Database><Group Name=\"Fx\">" +
 				"<Sound2D Name=\"Boom\" Resrc=\"%MOD%grp_Fx/Boom(2D).wav\" Volume=\"3\"/>" +
 				"<Sound2D Name=\"Plain\" Resrc=\"%MOD%grp_Fx/Plain(2D).wav\"/>" +
 				"<Sound2D Name=\"Gone\" Resrc=\"%MOD%grp_Fx/Gone(2D).wav\"/>" +
+				"<Sound2D Name=\"Untagged\" Resrc=\"%MOD%grp_Fx/Untagged.wav\"/>" +
 				"</Group><LocatorClasses><Class Name=\"Door\"/></LocatorClasses></ASE_Database>");
 
-			Run("-c", "db.xml", "-b", "xbox", "-o", "out.xml");
+			Assert.Contains("Untagged.wav is missing a type ID", Run("-c", "db.xml", "-b", "xbox", "-o", "out.xml"));
 			XmlDocument doc = Load("out.xml");
 			XmlElement boom = (XmlElement)doc.SelectSingleNode("//Sound2D[@Name='Boom']");
 			Assert.Equal("%MOD%grp_Fx" + Sep + "Boom(2D).xbox.wav", boom.GetAttribute("Resrc1"));

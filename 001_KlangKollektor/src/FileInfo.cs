@@ -130,14 +130,14 @@ namespace KlangKollektor
 
 		public void DeInit()
 		{
-			// Shutdown runs only when a driver was opened, so a successful startup without a
-			// driver is not shut down here.
+			// The driver is closed only when one was opened; the library is shut down either way,
+			// as Init started it.
 			if(IntPtr.Zero != m_hDig)
 			{
 				Miles.AIL_close_digital_driver(m_hDig);
-				Miles.AIL_shutdown();
 				m_hDig = IntPtr.Zero;
 			}
+			Miles.AIL_shutdown();
 		}
 
 		#region Operations
@@ -296,7 +296,7 @@ namespace KlangKollektor
 				}
 				else
 				{
-					ConsoleOut.Warn("AIL_decompress_ASI returned an error: " + Miles.AIL_last_error());
+					ConsoleOut.Warn("AIL_decompress_ASI returned an error: " + System.Runtime.InteropServices.Marshal.PtrToStringAnsi(Miles.AIL_last_error()));
 				}
 			}
 			catch(NullReferenceException)

@@ -104,7 +104,7 @@ namespace KlangKollektor
             }
             catch(Exception ex)
             {
-                ConsoleOut.Warn(ex.Message);
+                ConsoleOut.Warn("{0}", ex.Message);
                 return false;
             }
 
@@ -125,7 +125,7 @@ namespace KlangKollektor
             }
             catch(Exception ex)
             {
-                ConsoleOut.Warn(ex.Message);
+                ConsoleOut.Warn("{0}", ex.Message);
                 return false;
             }
             return true;
@@ -247,14 +247,14 @@ namespace KlangKollektor
             XmlElement group = GetGroup(GetGroupName(file));
             if(null==group)
             {
-                ConsoleOut.Warn("illegal group name for file '"+file+"'. Is there a period in a group name?");
+                ConsoleOut.Warn("illegal group name for file '{0}'. Is there a period in a group name?", file);
                 return null;
             }
 
             string type = GetSoundType(file);
             if(null==type)
             {
-                ConsoleOut.Warn(file+" is missing a type ID \"(2D\", \"(3D)\" or \"(Stream)\"");
+                ConsoleOut.Warn("{0} is missing a type ID \"(2D\", \"(3D)\" or \"(Stream)\"", file);
                 return null;
             }
 
@@ -314,7 +314,9 @@ namespace KlangKollektor
                 if(null==sound)
                     sound = AddSound(f);
     
-                // If AddSound rejected the first file, sound is null here and this line throws.
+                // A set whose first file AddSound rejects adds no element.
+                if(null==sound)
+                    return null;
                 sound.SetAttribute("Resrc"+mul, "", KlangKollektor.AppendPrefix(Tools.Tools.getRelPath("" != ReleasePath ? ReleasePath : BasePath, f)));
             }
 

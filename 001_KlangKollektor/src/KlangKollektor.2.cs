@@ -406,9 +406,9 @@ namespace KlangKollektor
 						return false;
 					}
 				} catch( System.Exception ) {
-					// An unreadable crc attribute only warns and falls through, so the stamp still
-					// counts as valid.
+					// An unreadable crc attribute warns, and the stamp counts as invalid.
 					ConsoleOut.Warn( "Error reading the CRC-value for '{0}', build '{1}'", File, build );
+					return false;
 				}
 			}
 			return true;
@@ -531,7 +531,7 @@ namespace KlangKollektor
 		    
 			try 
 			{
-				ConsoleOut.Debug( "sox "+cmdLine );
+				ConsoleOut.Debug( "sox {0}", cmdLine );
 				ProcessStartInfo psi = new ProcessStartInfo();
 				psi.RedirectStandardError = true;
 				psi.UseShellExecute = false;
@@ -543,6 +543,7 @@ namespace KlangKollektor
 				// while this process waits.
 				string result = p.StandardError.ReadToEnd();
 				p.WaitForExit();
+				p.Close();
 	
 				if( -1 != result.IndexOf("sox.exe: Input and Output rate must not be the same") )
 				{
@@ -561,7 +562,7 @@ namespace KlangKollektor
 				else
 				if( ""!= result )
 				{
-					ConsoleOut.Info( "sox: "+result );
+					ConsoleOut.Info( "sox: {0}", result );
 					return false;
 				}
 			}

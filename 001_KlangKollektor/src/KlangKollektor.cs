@@ -203,7 +203,7 @@ namespace KlangKollektor
 
                         if(null == fsi)
                         {
-                            ConsoleOut.Error(args[i]+" not found.\n");
+                            ConsoleOut.Error("{0} not found.\n", args[i]);
                             // An unknown path stops the run with exit code 1.
                             Environment.Exit(1);
                         }
@@ -354,7 +354,7 @@ namespace KlangKollektor
                     File.Save( OutFile );
                 }
                 else
-                    ConsoleOut.Result(File.Document.OuterXml);
+                    ConsoleOut.Result("{0}", File.Document.OuterXml);
             }
             
             ConsoleOut.Fluff("KlangKollektor Ende.");

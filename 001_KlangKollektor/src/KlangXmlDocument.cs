@@ -104,7 +104,7 @@ namespace KlangKollektor
             {
                 try
                 {
-                    ((XmlElement)i.OwnerElement).RemoveAttribute(i.LocalName);
+                    ((XmlElement)i.OwnerElement).RemoveAttributeNode(i);
                 }
                 catch(Exception e)
                 {

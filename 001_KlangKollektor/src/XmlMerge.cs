@@ -108,7 +108,8 @@ namespace KlangKollektor
 		protected void Merge( XmlNode master, XmlElement addition )
 		{
 			// Elements match on both local name and "Name" attribute; a missing Name counts as "",
-			// so unnamed elements with the same tag merge into each other.
+			// so unnamed elements with the same tag merge into each other. A document has one root,
+			// so the roots match on their local name alone.
 			bool bFoundTarget = false;
 			// search for node in master
 			foreach( XmlNode child in master.ChildNodes )
@@ -117,7 +118,7 @@ namespace KlangKollektor
 				{
 					XmlElement element = (XmlElement)child;
 					if( element.LocalName == addition.LocalName
-						&& element.GetAttribute("Name") == addition.GetAttribute("Name") )
+						&& ( master is XmlDocument || element.GetAttribute("Name") == addition.GetAttribute("Name") ) )
 					{
 						bFoundTarget = true;
 						CopyAttributes( element, addition );

@@ -225,8 +225,8 @@ void AIL_mem_free_lock(void *ptr)
 	free(ptr);
 }
 
-/* The runtime frees a returned string, so this is a copy. */
-char *AIL_last_error(void)
+/* The string stays the library's; the caller does not free it. */
+const char *AIL_last_error(void)
 {
-	return strdup(last_error);
+	return last_error;
 }

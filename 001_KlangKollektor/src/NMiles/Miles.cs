@@ -427,10 +427,11 @@ namespace NMiles
         /// returns information about the bitstream that MSS uses internally.
         /// </summary>
         /// <param name="_pInfo">(MSS_32) Application's data destination pointer</param>
-        /// <param name="_mp3Image">(MSS_32) Pointer to memory image of MP3 file</param>
+        /// <param name="_mp3Image">(MSS_32) Pointer to memory image of MP3 file; the state points
+        /// into it, so it must stay at this address while the state is used</param>
         /// <param name="_mp3ImageSize">(MSS_32) Size of the image in bytes</param>
         [DllImport("mss32.dll")]
-        public static extern void AIL_inspect_MP3( ref MP3_INFO _pInfo, [MarshalAs(UnmanagedType.LPArray)] byte[] _mp3Image, Int32 _mp3ImageSize );
+        public static extern void AIL_inspect_MP3( ref MP3_INFO _pInfo, UIntPtr /*void*/ _mp3Image, Int32 _mp3ImageSize );
 
         /// <summary>
         /// AIL_enumerate_MP3_frames()
@@ -478,7 +479,8 @@ namespace NMiles
         // Return a system dependent (possibly localized) string that indicates the most recent
         // error that occured in the Miles Sound System (no matter what driver).  This isn't usually
         // used in a 'real' application, but can be incredibly helpful in debugging.
+        // The string belongs to the library: read it with Marshal.PtrToStringAnsi, never free it.
         [DllImport("mss32.dll")]
-        public static extern string /*char const*/ AIL_last_error();
+        public static extern IntPtr /*char const*/ AIL_last_error();
     }
 }
