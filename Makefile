@@ -5,8 +5,8 @@ export DOTNET_NOLOGO := 1
 export DOTNET_CLI_TELEMETRY_OPTOUT := 1
 
 all: stubs/mss32/libmss32.so
-	dotnet build 001_KlangKollektor/src/KlangKollektor.csproj
-	dotnet build 002_Utilities/src/Xml2ResConverter/Xml2ResConverter.csproj
+	dotnet build KlangKollektor/KlangKollektor.csproj
+	dotnet build Xml2ResConverter/Xml2ResConverter.csproj
 	dotnet build examples/UtilitiesExample/UtilitiesExample.csproj
 
 stubs/mss32/libmss32.so: stubs/mss32/mss32.c

@@ -33,7 +33,7 @@ namespace Tests
 		string Run(params string[] args)
 		{
 			ProcessStartInfo psi = new ProcessStartInfo("mono");
-			psi.Arguments = "\"" + Path.Combine(Root, "001_KlangKollektor/src/bin/Debug/net48/KlangKollektor.exe") + "\"";
+			psi.Arguments = "\"" + Path.Combine(Root, "KlangKollektor/bin/Debug/net48/KlangKollektor.exe") + "\"";
 			foreach (string a in args)
 				psi.Arguments += " \"" + a + "\"";
 			psi.WorkingDirectory = dir;
