@@ -107,7 +107,7 @@ namespace KlangKollektor
 			{
 				try
 				{
-					m_hDig = Miles.AIL_open_digital_driver(44100, 16, 2, 0x1);
+					m_hDig = Miles.AIL_open_digital_driver(44100, 16, 2, Miles.AIL_OPEN_DIGITAL_FORCE_PREFERENCE);
 				}
 				catch(NullReferenceException)
 				{
@@ -183,63 +183,63 @@ namespace KlangKollektor
 					(UInt32)buffer.Length);
 				switch(type)
 				{
-					case 0: // Unrecognized file type.  This type will be returned for any unsupported audio compression method.
+					case Miles.AILFILETYPE_UNKNOWN: // Unrecognized file type.  This type will be returned for any unsupported audio compression method.
 						m_sType = FMT_UNKNOWN;
 						break;
 
-					case 1: // Standard PCM WAV or Dolby Surround RIFF (type 3) files. 
+					case Miles.AILFILETYPE_PCM_WAV: // Standard PCM WAV or Dolby Surround RIFF (type 3) files. 
 						m_sType = FMT_PCM_WAV;
 						break;
 
-					case 2: // 4-bit IMA or DVI ADPCM files.
+					case Miles.AILFILETYPE_ADPCM_WAV: // 4-bit IMA or DVI ADPCM files.
 						m_sType = FMT_ADPCM_WAV;
 						break;
 
-					case 3: // ACM or MP3 WAV file.
+					case Miles.AILFILETYPE_OTHER_WAV: // ACM or MP3 WAV file.
 						m_sType = FMT_OTHER_WAV;
 						break;
 
-					case 14: // Audio Streaming Interface file.
+					case Miles.AILFILETYPE_OTHER_ASI_WAV: // Audio Streaming Interface file.
 						m_sType = FMT_OTHER_ASI_WAV;
 						break;
 
-					case 4: // Creative Voice File (8-bit only)- No support for ASP4 compression.
+					case Miles.AILFILETYPE_VOC: // Creative Voice File (8-bit only)- No support for ASP4 compression.
 						m_sType = FMT_VOC;
 						break;
 
-					case 5: // Standard 0 or 1 MIDI file. 
+					case Miles.AILFILETYPE_MIDI: // Standard 0 or 1 MIDI file. 
 						m_sType = FMT_MIDI;
 						break;
 
-					case 6: // Extended MIDI file.
+					case Miles.AILFILETYPE_XMIDI: // Extended MIDI file.
 						m_sType = FMT_XMIDI;
 						break;
 
-					case 7: // XMIDI with embedded DLS. 
+					case Miles.AILFILETYPE_XMIDI_DLS: // XMIDI with embedded DLS. 
 						m_sType = FMT_XMIDI_DLS;
 						break;
 
-					case 8: // XMIDI with embedded MLS. 
+					case Miles.AILFILETYPE_XMIDI_MLS: // XMIDI with embedded MLS. 
 						m_sType = FMT_XMIDI_MLS;
 						break;
                             
-					case 9: // Stand-alone DLS collection file.
+					case Miles.AILFILETYPE_DLS: // Stand-alone DLS collection file.
 						m_sType = FMT_DLS;
 						break;
 
-					case 10: // Stand-alone MLS collection file. 
+					case Miles.AILFILETYPE_MLS: // Stand-alone MLS collection file. 
 						m_sType = FMT_MLS;
 						break;
 
-					case 11: // MPEG Layer 1 Audio - not supported by MSS.
+					case Miles.AILFILETYPE_MPEG_L1_AUDIO: // MPEG Layer 1 Audio - not supported by MSS.
 						m_sType = FMT_MPEG_L1_AUDIO;
 						break;
 
-					case 12: // MPEG Layer 2 Audio - not supported by MSS.
+					case Miles.AILFILETYPE_MPEG_L2_AUDIO: // MPEG Layer 2 Audio - not supported by MSS.
 						m_sType = FMT_MPEG_L2_AUDIO;
 						break;
 
-					case 13: // MPEG Layer 3 Audio. 
+					case Miles.AILFILETYPE_MPEG_L3_AUDIO: // MPEG Layer 3 Audio. 
 						m_sType = FMT_MPEG_L3_AUDIO;
 						break;
 
@@ -308,32 +308,31 @@ namespace KlangKollektor
 
 		private bool CheckASIFast(string _fileName)
 		{
-			IntPtr str = IntPtr.Zero;
+			IntPtr stream = IntPtr.Zero;
 			bool rValue = false;
 
 			// This path reads properties by opening the file as a stream; sample count stays 0, so
 			// Samples is derived from rate and length.
-			str = Miles.AIL_open_stream(this.m_hDig, _fileName, 0);
-			if(IntPtr.Zero!=str)
+			stream = Miles.AIL_open_stream(this.m_hDig, _fileName, 0);
+			if(IntPtr.Zero!=stream)
 			{
-				int rate=0, format=0, ms_position=0, ms_length=0;
-				Miles.AIL_stream_info(str, ref rate, ref format, ref ms_position, ref ms_length);
+				int rate=0, format=0, length=0, memoryUsed=0;
+				Miles.AIL_stream_info(stream, ref rate, ref format, ref length, ref memoryUsed);
 				this.m_uiSamplingRate = (uint)rate;
 
-				// Format bit 0x2 marks stereo and 0x1 marks 16-bit, otherwise mono or 8-bit.
-				if(0!=(format&0x2)) //Stereo
+				if(0!=(format&Miles.DIG_F_STEREO_MASK)) //Stereo
 					this.m_uiChannels = 2;
 				else
 					this.m_uiChannels = 1;
-				if(0!=(format&0x1)) //16 bit PCM
+				if(0!=(format&Miles.DIG_F_16BITS_MASK)) //16 bit PCM
 					this.m_uiBitsPerSample = 16;
 				else
 					this.m_uiBitsPerSample = 8;
 
-				int pos = 0, pos_len = 0;
-				Miles.AIL_stream_ms_position(str, ref pos, ref pos_len);
-				this.m_uiLength = (uint)pos;
-				Miles.AIL_close_stream(str);
+				int totalMillis = 0, currentMillis = 0;
+				Miles.AIL_stream_ms_position(stream, ref totalMillis, ref currentMillis);
+				this.m_uiLength = (uint)totalMillis;
+				Miles.AIL_close_stream(stream);
 				rValue = true;
 			}
 			return rValue;
