@@ -183,8 +183,6 @@ namespace KlangKollektor
         /// </summary>
         public static string GetGroupName(string file)
         {
-            string ret="";
-
             if(-1==file.LastIndexOf(Path.DirectorySeparatorChar))
                 return "";
 
@@ -259,7 +257,7 @@ namespace KlangKollektor
             }
 
             // The element name is the type itself, Sound2D, Sound3D or Stream, not a generic tag.
-            XmlElement sound = (XmlElement)Document.CreateElement("", type, "");
+            XmlElement sound = Document.CreateElement("", type, "");
             int last = file.LastIndexOf(Path.DirectorySeparatorChar);
             string file_name;
             if(-1!=last)

@@ -104,7 +104,7 @@ namespace KlangKollektor
             {
                 try
                 {
-                    ((XmlElement)i.OwnerElement).RemoveAttributeNode(i);
+                    i.OwnerElement.RemoveAttributeNode(i);
                 }
                 catch(Exception e)
                 {
@@ -124,7 +124,7 @@ namespace KlangKollektor
             // neues erzeugen, wenn es keinen gibt
             if(null==r)
             {
-                r = (XmlElement)this.CreateElement("", tag, "");
+                r = this.CreateElement("", tag, "");
                 this.AppendChild( r );
             }
 

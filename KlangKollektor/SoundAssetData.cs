@@ -160,7 +160,6 @@ namespace KlangKollektor
             if(null!=CacheFile.GetRoot())
             {
                 CacheFile.Save(File + ".cache");
-                new System.IO.FileInfo(File + ".cache");
             }
         }
 
@@ -192,9 +191,7 @@ namespace KlangKollektor
         /// </summary>
         public bool FileHasChanged( SoundAssetFile.Conversion conv )
         {
-            bool b = !CacheFile.HasValidStamp(conv.build);
-
-            return b;
+            return !CacheFile.HasValidStamp(conv.build);
         }
 
 

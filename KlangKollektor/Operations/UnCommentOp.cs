@@ -75,7 +75,7 @@ namespace KlangKollektor.Operations
 					{
 						// Only the first element is kept and it is imported deep, since nodes from
 						// another document cannot be inserted directly.
-						c.ParentNode.ReplaceChild(c.OwnerDocument.ImportNode((XmlNode)rootnode, true), c);
+						c.ParentNode.ReplaceChild(c.OwnerDocument.ImportNode(rootnode, true), c);
 					}
 				}
 				catch(Exception e)
