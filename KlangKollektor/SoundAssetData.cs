@@ -24,7 +24,7 @@ namespace KlangKollektor
         /// <summary>
         /// Set only after the .asset file has loaded.
         /// </summary>
-        private bool   m_bExits = false;
+        private bool   m_bExists = false;
         private string m_File="";
         /// <summary>
         /// True by default. It becomes false when there is no .asset file or it fails to load.
@@ -55,7 +55,7 @@ namespace KlangKollektor
         /// </summary>
         public bool Exists
         {
-            get {return m_bExits;}
+            get {return m_bExists;}
         }
         /// <summary>
         /// Der Dateiname der Sounddatei
@@ -94,7 +94,7 @@ namespace KlangKollektor
                     //  XML-Datei laden
                     AssetFile.PreserveWhitespace = false;
                     AssetFile.Load(file);
-                    m_bExits=true;
+                    m_bExists=true;
 
                     // A missing or broken cache is allowed. The cache then stays empty, and every
                     // conversion counts as changed.

@@ -183,7 +183,7 @@ namespace KlangKollektor
 
 		public Queue GetAttributesElement()
 		{
-			Queue comments = new Queue();
+			Queue attributeElements = new Queue();
 
 			XmlElement root = GetRoot();
 			// Returns null rather than an empty queue when there is no root, so callers must check
@@ -198,11 +198,11 @@ namespace KlangKollektor
 					{
 						XmlElement child = (XmlElement)node;
 						if( "Attributes" == child.Name )
-							comments.Enqueue( child );
+							attributeElements.Enqueue( child );
 					}
 				}
 			}
-			return comments;
+			return attributeElements;
 		}
 
 		/// <summary>

@@ -110,16 +110,16 @@ namespace KlangKollektor
 
 		protected XmlElement GetElementForBuild(string build)
 		{
-			XmlElement caches = FindElementForBuild( build );
-			if( null == caches )
+			XmlElement stamp = FindElementForBuild( build );
+			if( null == stamp )
 			{
 				// create new node for the build
 				XmlElement root = CreateRootElement( "AssetCache");
-				caches = CreateElement("","Stamp", "");
-				caches.SetAttribute( "build", "", build );
-				root.AppendChild( caches );
+				stamp = CreateElement("","Stamp", "");
+				stamp.SetAttribute( "build", "", build );
+				root.AppendChild( stamp );
 			}
-			return caches;
+			return stamp;
 		}
 
 

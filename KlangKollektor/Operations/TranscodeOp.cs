@@ -150,14 +150,14 @@ namespace KlangKollektor.Operations
 
 		protected XmlElement AddSounds(Queue files, XmlElement e)
 		{
-			XmlElement ouEl = OutFile.AddMultiSound(files);
-			if(null != ouEl) 
+			XmlElement outEl = OutFile.AddMultiSound(files);
+			if(null != outEl) 
 			{
 				// With more than the minimal attributes, the bare "Resrc" attribute is dropped
 				// from the new element.
-				if(ouEl.Attributes.Count > 2)
+				if(outEl.Attributes.Count > 2)
 				{
-					foreach(XmlAttribute a in ouEl.Attributes)
+					foreach(XmlAttribute a in outEl.Attributes)
 					{
 						if(a.Name=="Resrc")
 						{
@@ -173,14 +173,14 @@ namespace KlangKollektor.Operations
 					{
 						// Source attributes are copied only where the output element has none or
 						// an empty value, so values set by AddMultiSound win.
-						if(""==ouEl.GetAttribute(a.Name))
+						if(""==outEl.GetAttribute(a.Name))
 						{
-							ouEl.SetAttribute(a.Name, "", a.Value);
+							outEl.SetAttribute(a.Name, "", a.Value);
 						}
 					}
 				}
 			}
-			return ouEl;
+			return outEl;
 		}
 
 		/// <summary>
