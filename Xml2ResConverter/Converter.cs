@@ -98,7 +98,7 @@ namespace Xml2ResConverter
 			DataColumn [] columns = new DataColumn[nCols];
 			for (int i=0; i<columns.Length; i++)
 			{
-				string sCol = System.Char.ToString((char)((int)'A'+i));
+				string sCol = System.Char.ToString((char)('A'+i));
 
 				// Create column
 				columns[i] = new DataColumn(sCol, stringType);
