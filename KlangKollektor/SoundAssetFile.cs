@@ -1,7 +1,4 @@
 using System;
-using System.IO;
-using System.Diagnostics;
-using System.Globalization;
 using System.Xml;
 using System.Collections;
 
